@@ -1,0 +1,23 @@
+using System.ComponentModel.Composition;
+using System.Windows.Media;
+using Microsoft.VisualStudio.Text.Classification;
+using Microsoft.VisualStudio.Utilities;
+
+namespace DradaVia.VisualAssist
+{
+	[Export(typeof(EditorFormatDefinition))]
+	[UserVisible(true)]
+	[Name("VA Current Line")]
+	[Order(After = "High Priority")]
+	internal sealed class CurrentLineFormat : EditorFormatDefinition
+	{
+		internal CurrentLineFormat()
+		{
+			base.DisplayName = "VA Current Line";
+			base.ForegroundColor = Color.FromRgb((byte)192, (byte)192, (byte)192);
+			base.BackgroundColor = Color.FromRgb((byte)235, (byte)235, (byte)235);
+			base.ForegroundCustomizable = true;
+			base.BackgroundCustomizable = true;
+		}
+	}
+}
