@@ -209,7 +209,7 @@ namespace VaInstallerNet
                                     break;
                                 case 'I':
                                 case 'i':
-                                    dialog.icon.Content = IconLoader.LoadWarningIcon();
+                                    dialog.icon.Content = IconLoader.LoadInformationIcon();
                                     dialog.icon.Visibility = Visibility.Visible;
                                     break;
                                 case 'E':
