@@ -154,6 +154,22 @@ namespace DradaVia.VisualAssist.Interop
             }
         }
 
+        public bool IsMisspelledWord(string word)
+        {
+            lock (_lock)
+            {
+                if (_dictionary.Contains(word) || _ignored.Contains(word))
+                    return false;
+            }
+            return GetSpellingSuggestions(word).Length > 0;
+        }
+
+        // there is no parser here, so no symbol is unrecognized
+        public bool IsUnrecognizedSymbol(string word)
+        {
+            return false;
+        }
+
         public void AddWordToDictionary(string word)
         {
             lock (_lock)

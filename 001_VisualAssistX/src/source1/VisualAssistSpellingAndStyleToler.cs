@@ -6,6 +6,7 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Adornments;
 using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Text.Editor;
 using Microsoft.VisualStudio.Text.Formatting;
@@ -46,6 +47,20 @@ namespace DradaVia.VisualAssist
 			this.BackgroundCustomizable = false;
 			this.DisplayName = "VA Spelling Error";
 		}
+	}
+
+	/// <summary>
+	/// Defines the error types of the VaErrorTag squiggles, drawn with the formats above.
+	/// </summary>
+	static class VaErrorTypeDefinitions
+	{
+		[Export(typeof(ErrorTypeDefinition))]
+		[Name("VA Syntax Error")]
+		internal static ErrorTypeDefinition SyntaxErrorType = null;
+
+		[Export(typeof(ErrorTypeDefinition))]
+		[Name("VA Spelling Error")]
+		internal static ErrorTypeDefinition SpellingErrorType = null;
 	}
 
 	#endregion // Format definition
