@@ -115,6 +115,20 @@ namespace DradaVia.VisualAssist.Interop
             return IsHandledFile(filePath) ? 1 : 0;
         }
 
+        /// <summary>
+        /// The classification type an identifier is colored with, from the token alone (there is no symbol database here):
+        /// macro-like names in capitals are preprocessor keywords, capitalized names types; others keep the editor's color.
+        /// </summary>
+        public string GetTokenClassification(string token)
+        {
+            string name = token.TrimStart('@');
+            if (name.Length > 1 && name.Any(char.IsLetter) && !name.Any(char.IsLower))
+                return "preprocessor keyword";
+            if (name.Length > 0 && char.IsUpper(name[0]))
+                return "type";
+            return null;
+        }
+
         public bool GetBoolSetting(string name)
         {
             return _boolSettings.TryGetValue(name, out bool value) && value;
