@@ -118,7 +118,7 @@ namespace DradaVia.VisualAssist.LanlaRia
                     } else {
                         int index = _items?.ValidateItemIndex(e, false) ?? -1;
                         Logger.Log("#VCS INDEX OnCompletionInfoExchange: " + index);
-                        if (_items != null && e.IsSelection && index < _items.Count) {
+                        if (_items != null && e.IsSelection && index >= 0 && index < _items.Count) {
                             CompletionItemWithHighlight item = _items[index];
                             _completionText = item.CompletionItem.DisplayText;
                             _itemIndex = index;
