@@ -1,7 +1,9 @@
 namespace VAX_arm64.Interop
 {
-	/// <summary>Keys of the properties Visual Assist keeps on quick info sessions and buffers.</summary>
+	/// <summary>Keys of the properties Visual Assist keeps on quick info sources.</summary>
 	public enum VaQIProperty
 	{
+		ToolTipSpan,
+		ToolTipContent
 	}
 }
