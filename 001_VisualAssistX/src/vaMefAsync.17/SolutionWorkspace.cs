@@ -41,7 +41,7 @@ namespace DradaVia.VisualAssist.SolutionWorkspace
             var componentModel = _serviceProvider.GetService(typeof(SComponentModel)) as IComponentModel;
             if (componentModel != null)
             {
-                       _service = componentModel.GetService<IVsFolderWorkspaceService>();
+                       _workspaceFactory = _service = componentModel.GetService<IVsFolderWorkspaceService>();
             }
         }
 
