@@ -37,16 +37,18 @@ namespace DradaVia.VisualAssist.Classification
         {
             lock (m_Entries)
             {
-                m_Entries.RemoveAll(e => e.Start <= end && e.End >= start);
+                int index = FirstEndingAtOrAfter(start);
+                int count = 0;
+                while (index + count < m_Entries.Count && m_Entries[index + count].Start <= end)
+                    count++;
+                m_Entries.RemoveRange(index, count);
 
-                int index = m_Entries.Count;
-                for (int i = m_Entries.Count - 1; i >= 0 && m_Entries[i].Start > end; i--)
+                for (int i = index; delta != 0 && i < m_Entries.Count; i++)
                 {
                     Entry moved = m_Entries[i];
                     moved.Start += delta;
                     moved.End += delta;
                     m_Entries[i] = moved;
-                    index = i;
                 }
 
                 if (tag != null)
@@ -59,17 +61,30 @@ namespace DradaVia.VisualAssist.Classification
         {
             lock (m_Entries)
             {
-                foreach (Entry e in m_Entries)
+                int index = FirstEndingAtOrAfter(pos + 1);
+                if (index < m_Entries.Count && m_Entries[index].Start <= pos && m_Entries[index].Start == start && m_Entries[index].End == end)
                 {
-                    if (e.Start <= pos && pos < e.End && e.Start == start && e.End == end)
-                    {
-                        tag = e.Tag;
-                        return true;
-                    }
+                    tag = m_Entries[index].Tag;
+                    return true;
                 }
             }
             tag = null;
             return false;
+        }
+
+        // the kept tags are sorted and do not overlap, so their ends are sorted too
+        private int FirstEndingAtOrAfter(int position)
+        {
+            int low = 0, high = m_Entries.Count;
+            while (low < high)
+            {
+                int middle = (low + high) / 2;
+                if (m_Entries[middle].End < position)
+                    low = middle + 1;
+                else
+                    high = middle;
+            }
+            return low;
         }
 
         /// <summary>Drops the kept tags so that they are found again: all of them, or those the view shows.</summary>
