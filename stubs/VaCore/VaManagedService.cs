@@ -161,7 +161,7 @@ namespace DradaVia.VisualAssist.Interop
             {
                 return _dictionary
                     .Select(w => new { w, d = EditDistance(word.ToLowerInvariant(), w.ToLowerInvariant()) })
-                    .Where(x => x.d > 0 && x.d <= 2)
+                    .Where(x => IsNear(x.d))
                     .OrderBy(x => x.d).ThenBy(x => x.w, StringComparer.OrdinalIgnoreCase)
                     .Select(x => x.w)
                     .ToArray();
@@ -174,8 +174,15 @@ namespace DradaVia.VisualAssist.Interop
             {
                 if (_dictionary.Contains(word) || _ignored.Contains(word))
                     return false;
+                string lower = word.ToLowerInvariant();
+                return _dictionary.Any(w => IsNear(EditDistance(lower, w.ToLowerInvariant())));
             }
-            return GetSpellingSuggestions(word).Length > 0;
+        }
+
+        // a dictionary word this many edits away is a suggestion for a misspelled one
+        private static bool IsNear(int editDistance)
+        {
+            return editDistance > 0 && editDistance <= 2;
         }
 
         // there is no parser here, so no symbol is unrecognized
