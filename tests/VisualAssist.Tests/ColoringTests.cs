@@ -1,9 +1,12 @@
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading;
 using DradaVia.VisualAssist.Classification;
 using DradaVia.VisualAssist.Interop;
+using Microsoft.VisualStudio.Language.StandardClassification;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
+using Microsoft.VisualStudio.Text.Tagging;
 using Moq;
 using Xunit;
 
@@ -16,13 +19,26 @@ namespace VisualAssist.Tests
             var registry = new Mock<IClassificationTypeRegistryService>();
             registry.Setup(r => r.GetClassificationType(It.IsAny<string>())).Returns((string name) =>
                 Mock.Of<IClassificationType>(t => t.Classification == name));
-            return new ClassifierProviderBase { ClassificationRegistry = registry.Object };
+            // Visual Studio's other classifiers, as the buffer's tag aggregator reports them: each string literal is a string
+            var aggregator = new Mock<ITagAggregator<IClassificationTag>>();
+            aggregator.Setup(a => a.GetTags(It.IsAny<NormalizedSnapshotSpanCollection>())).Returns((NormalizedSnapshotSpanCollection spans) =>
+                Regex.Matches(spans[0].Snapshot.GetText(), "\"[^\"]*\"").Cast<System.Text.RegularExpressions.Match>().Select(m => StringTag(new SnapshotSpan(spans[0].Snapshot, m.Index, m.Length))));
+            var aggregators = new Mock<IBufferTagAggregatorFactoryService>();
+            aggregators.Setup(f => f.CreateTagAggregator<IClassificationTag>(It.IsAny<ITextBuffer>())).Returns(aggregator.Object);
+            return new ClassifierProviderBase { ClassificationRegistry = registry.Object, BufferTagAggregatorFactory = aggregators.Object };
+        }
+
+        static IMappingTagSpan<IClassificationTag> StringTag(SnapshotSpan span)
+        {
+            var type = Mock.Of<IClassificationType>(t => t.IsOfType(PredefinedClassificationTypeNames.String));
+            var mapping = Mock.Of<IMappingSpan>(m => m.GetSpans(It.IsAny<ITextSnapshot>()) == new NormalizedSnapshotSpanCollection(span));
+            return Mock.Of<IMappingTagSpan<IClassificationTag>>(t => t.Tag == new ClassificationTag(type) && t.Span == mapping);
         }
 
         [Fact]
         public void BufferTaggerColorsTheTokensTheCoreClassifies()
         {
-            ITextBuffer buffer = TextDoubles.Buffer("Widget w = MAX_SIZE;\nreturn @Widget;", "CSharp");
+            ITextBuffer buffer = TextDoubles.Buffer("Widget w = MAX_SIZE;\nreturn @Widget + \"Label\";", "CSharp");
             var tagger = new BufferTagger(buffer, Provider(), 0);
             tagger.Init();
             var changed = new ManualResetEventSlim();

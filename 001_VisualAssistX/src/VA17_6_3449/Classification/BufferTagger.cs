@@ -214,9 +214,11 @@ namespace DradaVia.VisualAssist.Classification
 
         protected virtual Microsoft.VisualStudio.Utilities.PropertyCollection GetProperties() => m_Buffer?.Properties;
 
-        // a buffer alone has no view to aggregate the other classifiers of
+        // the buffer's counterpart of the view's aggregator: the other classifiers of the buffer
         protected virtual void CreateAggregator()
         {
+            if (m_ViewTagAggregator == null && m_Buffer != null && ContentTypeHelper.IsCSharp(m_Buffer.ContentType))
+                m_ViewTagAggregator = m_Provider.BufferTagAggregatorFactory.CreateTagAggregator<IClassificationTag>(m_Buffer);
         }
 
         #endregion Accessors
