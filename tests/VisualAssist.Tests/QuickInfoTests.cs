@@ -1,3 +1,7 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using System.Reflection.Emit;
 using DradaVia.VisualAssist;
 using Microsoft.VisualStudio.Text;
 using Xunit;
@@ -7,6 +11,19 @@ namespace VisualAssist.Tests
     public class QuickInfoTests
     {
         static SnapshotPoint At(ITextSnapshot snapshot, int position) => new SnapshotPoint(snapshot, position);
+
+        // The C++ project system's "Strings" type, where the line counter finds the macro-expansion label.
+        static readonly Lazy<Type> s_vcStrings = new Lazy<Type>(() =>
+        {
+            var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Microsoft.VisualStudio.VC"), AssemblyBuilderAccess.Run);
+            TypeBuilder strings = assembly.DefineDynamicModule("VC").DefineType("Strings", TypeAttributes.Public);
+            MethodBuilder getter = strings.DefineMethod("get_QuickInfo_MacroExpandsTo", MethodAttributes.Public | MethodAttributes.Static | MethodAttributes.SpecialName, typeof(string), Type.EmptyTypes);
+            ILGenerator il = getter.GetILGenerator();
+            il.Emit(OpCodes.Ldstr, "Expands to:");
+            il.Emit(OpCodes.Ret);
+            strings.DefineProperty("QuickInfo_MacroExpandsTo", PropertyAttributes.None, typeof(string), null).SetGetMethod(getter);
+            return strings.CreateType();
+        });
 
         [Fact]
         public void WordAtTheCaretIsTheIdentifierItTouches()
@@ -40,6 +57,16 @@ namespace VisualAssist.Tests
             Assert.Equal("(a)", wrongArity());
 
             Assert.Null(EnhancedMacroResolver.prepareClangMacroExpansion("int count", At(snapshot, 4), buffer));
+        }
+
+        [Fact]
+        public void QuickInfoLinesCountEachTextLineOnce()
+        {
+            Assert.NotNull(s_vcStrings.Value);
+            const string text = "int count\n\nExpands to: 16\n// the count";
+
+            Assert.Equal(2, AdornmentHelpers.CountQuickInfoLines(new List<object> { text }));
+            Assert.Equal(2, AdornmentHelpers.CountQuickInfoLines(text));
         }
     }
 }

@@ -199,7 +199,7 @@ namespace DradaVia.VisualAssist.LanlaRia
             {
                 var session = _asyncCompletionBroker.GetSession(_textView);
 
-                if (session == _asyncCompletionSession)
+                if (session != null && session == _asyncCompletionSession)
                 {
                     if(!session.IsDismissed)
                         session.Dismiss();

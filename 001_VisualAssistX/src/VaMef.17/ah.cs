@@ -247,11 +247,12 @@ namespace DradaVia.VisualAssist
 
                         if (element.IsStringValue || element.IsTextBufferValue)
                             CommentLines += CountLines(element.Text);
-                        CommentLines++;
+                        else
+                            CommentLines++;
                     }
                 }
 
-                if (AdornmentModel is IEnumerable items)
+                if (AdornmentModel is IEnumerable items && !(AdornmentModel is string))
                 {
                     foreach (object item in items)
                     {
@@ -387,7 +388,7 @@ namespace DradaVia.VisualAssist
                     foreach (object element in container.Elements)
                     {
                         if (TryCastToClassifiedRun(element, out ClassifiedTextRun elementRun))
-                            yield return new AdornmentNode(owner, value, elementRun.Style.ToString(), elementRun.Text, elementRun.ClassificationTypeName, elementRun.NavigationAction != null);
+                            yield return new AdornmentNode(owner, element, elementRun.Style.ToString(), elementRun.Text, elementRun.ClassificationTypeName, elementRun.NavigationAction != null);
                         else
                             yield return new AdornmentNode(owner, () => ToPlainText(element, includeAdornments, useReflectionText), element);
                     }
