@@ -100,11 +100,11 @@ namespace DradaVia.VisualAssist
 
 		private void OnSettingsChanged(object sender, EventArgs e)
 		{
-			VaSettings val = sender as VaSettings;
-			if (val != null)
+			VaSettings settings = sender as VaSettings;
+			if (settings != null)
 			{
-				_mLine.Visibility = (val.VaEnabled && val.EnableColumnIndicator) ? Visibility.Visible : Visibility.Collapsed;
-				_mColumn = val.ColumnIndicatorColumn;
+				_mLine.Visibility = (settings.VaEnabled && settings.EnableColumnIndicator) ? Visibility.Visible : Visibility.Collapsed;
+				_mColumn = settings.ColumnIndicatorColumn;
 				UpdateAdornmentPosition();
 			}
 			else
@@ -141,7 +141,7 @@ namespace DradaVia.VisualAssist
 				{
 					return;
 				}
-				_mLine.X1 = ((double)_mColumn * _mTextView.FormattedLineSource.ColumnWidth) + containingTextViewLine.Left;
+				_mLine.X1 = (_mColumn * _mTextView.FormattedLineSource.ColumnWidth) + containingTextViewLine.Left;
 				_mLine.Y1 = _mTextView.ViewportTop;
 				_mLine.X2 = _mLine.X1;
 				_mLine.Y2 = _mTextView.ViewportTop + _mTextView.ViewportHeight;

@@ -14,8 +14,8 @@ namespace DradaVia.VisualAssist
 		internal CurrentLineFormat()
 		{
 			base.DisplayName = "VA Current Line";
-			base.ForegroundColor = Color.FromRgb((byte)192, (byte)192, (byte)192);
-			base.BackgroundColor = Color.FromRgb((byte)235, (byte)235, (byte)235);
+			base.ForegroundColor = Color.FromRgb(192, 192, 192);
+			base.BackgroundColor = Color.FromRgb(235, 235, 235);
 			base.ForegroundCustomizable = true;
 			base.BackgroundCustomizable = true;
 		}

@@ -132,7 +132,7 @@ namespace DradaVia.VisualAssist
 					return (Color)properties["ForegroundColor"];
 				}
 			}
-			return Color.FromRgb((byte)128, (byte)128, (byte)128);
+			return Color.FromRgb(128, 128, 128);
 		}
 
 		private void OnViewportHeightChanged(object sender, EventArgs e)
@@ -164,16 +164,16 @@ namespace DradaVia.VisualAssist
 			ITextViewLine containingTextViewLine = textView.Caret.ContainingTextViewLine;
 			if (containingTextViewLine.VisibilityState == VisibilityState.FullyVisible)
 			{
-				double num = textView.ZoomLevel / 100.0;
+				double zoom = textView.ZoomLevel / 100.0;
 				Point pointTransformedToMe = textView.VisualElement.TranslatePoint(new Point(0.0, containingTextViewLine.Top - textView.ViewportTop), canvasMargin);
-				double num2 = pointTransformedToMe.Y - 1.0 * num;
-				double num3 = (containingTextViewLine.Height + 2.0) * num;
+				double top = pointTransformedToMe.Y - 1.0 * zoom;
+				double height = (containingTextViewLine.Height + 2.0) * zoom;
 				double marginSize = marginContainer.MarginSize;
-				double num4 = textView.ViewportWidth * num;
-				currentLineIndicator.Height = num3;
-				Canvas.SetTop(currentLineIndicator, num2);
+				double viewportWidth = textView.ViewportWidth * zoom;
+				currentLineIndicator.Height = height;
+				Canvas.SetTop(currentLineIndicator, top);
 				Canvas.SetLeft(currentLineIndicator, 0.0);
-				currentLineIndicator.Width = marginSize + num4;
+				currentLineIndicator.Width = marginSize + viewportWidth;
 				if (enableFeature)
 				{
 					currentLineIndicator.Visibility = Visibility.Visible;
@@ -241,9 +241,9 @@ namespace DradaVia.VisualAssist
 
 		private void OnSettingsChanged(object sender, EventArgs args)
 		{
-			VaSettings val = sender as VaSettings;
-			bool flag = !VaManagedService.Get().ShouldFileBeAttachedToForBasicServices(textView.TextSnapshot.ContentType.TypeName);
-			Visibility visibility = ((val.VaEnabled && val.EnableHighlightCurrentLine && val.CurrentLineVisualStyle == 8704 && !flag) ? Visibility.Visible : Visibility.Collapsed);
+			VaSettings settings = sender as VaSettings;
+			bool isFileAttachedToVA = VaManagedService.Get().ShouldFileBeAttachedToForBasicServices(textView.TextSnapshot.ContentType.TypeName);
+			Visibility visibility = ((settings.VaEnabled && settings.EnableHighlightCurrentLine && settings.CurrentLineVisualStyle == 8704 && isFileAttachedToVA) ? Visibility.Visible : Visibility.Collapsed);
 			currentLineIndicator.Visibility = visibility;
 			enableFeature = visibility == Visibility.Visible;
 			SomethingChanged();

@@ -25,7 +25,7 @@ namespace DradaVia.VisualAssist
 		public SpellingContextMenu(string misspelledWord, IMappingTagSpan<VaErrorTag> mappingTagSpan)
 		{
 			base.Style = (Style)TryFindResource("EditorContextMenu");
-			Style val = (Style)TryFindResource("EditorContextMenuItem");
+			Style itemStyle = (Style)TryFindResource("EditorContextMenuItem");
 			bool isAstEnabled = VaManagedService.Get().IsAstEnabled();
 			_mMisspelledWord = misspelledWord;
 			_mSpan = mappingTagSpan;
@@ -34,20 +34,18 @@ namespace DradaVia.VisualAssist
 			{
 				for (int i = 0; i < _mReplacementWords.Length; i++)
 				{
-					string text = _mReplacementWords[i];
-					string text2 = "";
-					MenuItem val2 = new MenuItem
+					string word = _mReplacementWords[i];
+					Items.Add(new MenuItem
 					{
-						Style = val,
-						Header = text,
+						Style = itemStyle,
+						Header = word,
 						Command = this,
 						CommandParameter = i,
-						InputGestureText = text2
-					};
-					Items.Add(val2);
+						InputGestureText = ""
+					});
 					if (isAstEnabled)
 					{
-						VaManagedService.Get().WriteToTestLog("Menuitem: " + text);
+						VaManagedService.Get().WriteToTestLog("Menuitem: " + word);
 					}
 				}
 				if (_mReplacementWords.Length != 0)
@@ -61,14 +59,14 @@ namespace DradaVia.VisualAssist
 			}
 			Items.Add(new MenuItem
 			{
-				Style = val,
+				Style = itemStyle,
 				Header = "_Add word to dictionary",
 				Command = this,
 				CommandParameter = _cAddToDictIdx
 			});
 			Items.Add(new MenuItem
 			{
-				Style = val,
+				Style = itemStyle,
 				Header = "_Ignore all occurrences",
 				Command = this,
 				CommandParameter = _cIgnoreAllIdx
@@ -86,11 +84,11 @@ namespace DradaVia.VisualAssist
 
 		public void Execute(object parameter)
 		{
-			if (!(parameter is int num))
+			if (!(parameter is int index))
 			{
 				return;
 			}
-			switch (num)
+			switch (index)
 			{
 			case _cIgnoreAllIdx:
 				VaManagedService.Get().IgnoreMisspelledWord(_mMisspelledWord);
@@ -99,9 +97,9 @@ namespace DradaVia.VisualAssist
 			{
 				ITextBuffer anchorBuffer = _mSpan.Span.AnchorBuffer;
 				NormalizedSnapshotSpanCollection spans = _mSpan.Span.GetSpans(anchorBuffer);
-				foreach (SnapshotSpan val in spans)
+				foreach (SnapshotSpan span in spans)
 				{
-					anchorBuffer.Replace(val.Span, _mReplacementWords[num]);
+					anchorBuffer.Replace(span.Span, _mReplacementWords[index]);
 				}
 				break;
 			}

@@ -24,8 +24,8 @@ namespace VisualAssist.Tests
             var tag = Assert.Single(tagger.GetTags(lines));
 
             var spelling = Assert.IsType<SpellingErrorTag>(tag.Tag);
-            Assert.Equal("recievers", spelling.GetCode());
-            Assert.Equal(1, ((VaErrorTag)spelling).GetCode());
+            Assert.Equal("recievers", spelling.GetWord());
+            Assert.Equal(1, spelling.GetLine());
             Assert.Equal(new Span(14, 9), tag.Span.Span);
 
             core.IgnoreMisspelledWord("recievers");

@@ -84,7 +84,7 @@ namespace DradaVia.VisualAssist
 			word = pName;
 		}
 
-		public int GetCode() { return _iLine; }
+		public int GetLine() { return _iLine; }
 
 		private void SetLine(int iLine) { _iLine = iLine; }
 	}
@@ -102,7 +102,7 @@ namespace DradaVia.VisualAssist
 		{
 		}
 
-		public new string GetCode() { return word; }
+		public string GetWord() { return word; }
 	}
 
 	#endregion // Tag
@@ -159,13 +159,13 @@ namespace DradaVia.VisualAssist
 			if (line == null)
 				return null;
 
-			foreach (IMappingTagSpan<VaErrorTag> sel in _aggregator.GetTags(line.ExtentAsMappingSpan))
+			foreach (IMappingTagSpan<VaErrorTag> tagSpan in _aggregator.GetTags(line.ExtentAsMappingSpan))
 			{
-				if (sel.Tag is SpellingErrorTag)
+				if (tagSpan.Tag is SpellingErrorTag)
 				{
-					NormalizedSnapshotSpanCollection sn = sel.Span.GetSpans(_textView.TextSnapshot);
-					if (sn.Count > 0 && sn[0].Contains(caret))
-						return sel;
+					NormalizedSnapshotSpanCollection spans = tagSpan.Span.GetSpans(_textView.TextSnapshot);
+					if (spans.Count > 0 && spans[0].Contains(caret))
+						return tagSpan;
 				}
 			}
 
@@ -194,7 +194,7 @@ namespace DradaVia.VisualAssist
 
 				if (tag != null && _textView.Caret != null)
 				{
-					SpellingContextMenu popup = new SpellingContextMenu(((SpellingErrorTag)tag.Tag).GetCode(), tag);
+					SpellingContextMenu popup = new SpellingContextMenu(((SpellingErrorTag)tag.Tag).GetWord(), tag);
 					popup.Placement = PlacementMode.RelativePoint;
 					popup.HorizontalOffset = _textView.Caret.Left - _textView.ViewportLeft;
 					popup.VerticalOffset = _textView.Caret.Bottom - _textView.ViewportTop;

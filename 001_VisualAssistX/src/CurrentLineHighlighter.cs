@@ -13,10 +13,10 @@ namespace DradaVia.VisualAssist
 	sealed class CurrentLineHighlighter
 	{
 		private IWpfTextView _textView;
-		private IAdornmentLayer _layer0;
-		private IAdornmentLayer _layer1;
-		private Border _adornment0;
-		private Border _adornment1;
+		private IAdornmentLayer _edgeLayer;
+		private IAdornmentLayer _fillLayer;
+		private Border _edgeAdornment;
+		private Border _fillAdornment;
 		private IEditorFormatMap _formatMap;
 		private int _visStyle;
 		private int _borderStyle;
@@ -37,16 +37,16 @@ namespace DradaVia.VisualAssist
 				VaManagedService.Get().OnCaretVisible(_instanceId, _bLastCaretVisible);
 			}
 
-			_layer0 = _textView.GetAdornmentLayer("vax_layer_current_line_edge");
-			_layer1 = _textView.GetAdornmentLayer("vax_layer_current_line_fill");
+			_edgeLayer = _textView.GetAdornmentLayer("vax_layer_current_line_edge");
+			_fillLayer = _textView.GetAdornmentLayer("vax_layer_current_line_fill");
 
 			_formatMap = editorFormatMapService.GetEditorFormatMap(_textView);
 			_formatMap.FormatMappingChanged += _FormatMap_FormatMappingChanged;
 
 			_InitStyle();
 
-			_layer0.AddAdornment(AdornmentPositioningBehavior.OwnerControlled, null, null, _adornment0, null);
-			_layer1.AddAdornment(AdornmentPositioningBehavior.OwnerControlled, null, null, _adornment1, null);
+			_edgeLayer.AddAdornment(AdornmentPositioningBehavior.OwnerControlled, null, null, _edgeAdornment, null);
+			_fillLayer.AddAdornment(AdornmentPositioningBehavior.OwnerControlled, null, null, _fillAdornment, null);
 
 			VaManagedService.Get().Settings.OnSettingsChanged += _VaSettings_OnSettingsChanged;
 			_textView.Closed += _TextView_Closed;
@@ -77,12 +77,12 @@ namespace DradaVia.VisualAssist
 
 			_formatMap.FormatMappingChanged -= _FormatMap_FormatMappingChanged;
 			_formatMap = null;
-			_layer0.RemoveAdornment(_adornment0);
-			_layer0 = null;
-			_adornment0 = null;
-			_layer1.RemoveAdornment(_adornment1);
-			_layer1 = null;
-			_adornment1 = null;
+			_edgeLayer.RemoveAdornment(_edgeAdornment);
+			_edgeLayer = null;
+			_edgeAdornment = null;
+			_fillLayer.RemoveAdornment(_fillAdornment);
+			_fillLayer = null;
+			_fillAdornment = null;
 
 			VaManagedService.Get().Settings.OnSettingsChanged -= _VaSettings_OnSettingsChanged;
 		}
@@ -106,27 +106,27 @@ namespace DradaVia.VisualAssist
 				double adornX = caretLine.Left;
 				double adornW = Math.Max(caretLine.Right, _textView.ViewportRight) - adornX;
 
-				_adornment0.Height = adornH;
-				_adornment0.Width = adornW;
-				Canvas.SetLeft(_adornment0, adornX);
-				Canvas.SetTop(_adornment0, newY);
+				_edgeAdornment.Height = adornH;
+				_edgeAdornment.Width = adornW;
+				Canvas.SetLeft(_edgeAdornment, adornX);
+				Canvas.SetTop(_edgeAdornment, newY);
 
-				_adornment1.Height = adornH;
-				_adornment1.Width = adornW;
-				Canvas.SetLeft(_adornment1, adornX);
-				Canvas.SetTop(_adornment1, newY);
+				_fillAdornment.Height = adornH;
+				_fillAdornment.Width = adornW;
+				Canvas.SetLeft(_fillAdornment, adornX);
+				Canvas.SetTop(_fillAdornment, newY);
 			}
 			else
 			{
-				_adornment0.Height = 0;
-				_adornment0.Width = 0;
-				Canvas.SetLeft(_adornment0, 0);
-				Canvas.SetTop(_adornment0, 0);
+				_edgeAdornment.Height = 0;
+				_edgeAdornment.Width = 0;
+				Canvas.SetLeft(_edgeAdornment, 0);
+				Canvas.SetTop(_edgeAdornment, 0);
 
-				_adornment1.Height = 0;
-				_adornment1.Width = 0;
-				Canvas.SetLeft(_adornment1, 0);
-				Canvas.SetTop(_adornment1, 0);
+				_fillAdornment.Height = 0;
+				_fillAdornment.Width = 0;
+				Canvas.SetLeft(_fillAdornment, 0);
+				Canvas.SetTop(_fillAdornment, 0);
 			}
 		}
 
@@ -141,11 +141,11 @@ namespace DradaVia.VisualAssist
 			VaSettings settings = sender as VaSettings;
 			bool isFileAttachedToVA = VaManagedService.Get().ShouldFileBeAttachedToForBasicServices(_fileName);
 			Visibility visibility = settings.VaEnabled == true && settings.EnableHighlightCurrentLine == true && settings.CurrentLineVisualStyle != 8704 && isFileAttachedToVA == true ? Visibility.Visible : Visibility.Collapsed;
-			_adornment0.Visibility = visibility;
-			_adornment1.Visibility = visibility;
+			_edgeAdornment.Visibility = visibility;
+			_fillAdornment.Visibility = visibility;
 
-			_borderStyle = visibility == 0 ? settings.CurrentLineBorderStyle : 0;
-			_visStyle = visibility == 0 ? settings.CurrentLineVisualStyle : 0;
+			_borderStyle = visibility == Visibility.Visible ? settings.CurrentLineBorderStyle : 0;
+			_visStyle = visibility == Visibility.Visible ? settings.CurrentLineVisualStyle : 0;
 			
 			_UpdateColors();
 		}
@@ -199,7 +199,6 @@ namespace DradaVia.VisualAssist
 
 		private void OnTextViewKeyboardFocus(object sender, KeyboardFocusChangedEventArgs e)
 		{
-			bool hasFocus = _textView.HasAggregateFocus;
 			VaManagedService.Get().OnSetAggregateFocus(_instanceId);
 		}
 		#pragma warning restore 0169
@@ -216,11 +215,11 @@ namespace DradaVia.VisualAssist
 
 					// Border
 					if (_borderStyle == 4)
-						_adornment0.BorderBrush = new SolidColorBrush(fgc);
+						_edgeAdornment.BorderBrush = new SolidColorBrush(fgc);
 					else if (_borderStyle != 0)
-						_adornment0.BorderBrush = new SolidColorBrush(fgc);
+						_edgeAdornment.BorderBrush = new SolidColorBrush(fgc);
 					else
-						_adornment0.BorderBrush = null;
+						_edgeAdornment.BorderBrush = null;
 
 				}
 
@@ -236,24 +235,24 @@ namespace DradaVia.VisualAssist
 					gs.Add(new GradientStop(bgc2, 0.6));
 					gs.Add(new GradientStop(bgc, 1.0));
 
-					_adornment1.Background = new LinearGradientBrush(gs, 90);
+					_fillAdornment.Background = new LinearGradientBrush(gs, 90);
 				}
 				else
-					_adornment1.Background = null;
+					_fillAdornment.Background = null;
 			}
 		}
 
 		private void _InitStyle()
 		{
-			_adornment0 = new Border();
-			_adornment1 = new Border();
+			_edgeAdornment = new Border();
+			_fillAdornment = new Border();
 
-			_adornment0.SnapsToDevicePixels = true;
-			_adornment1.SnapsToDevicePixels = true;
-			_adornment0.CornerRadius = new CornerRadius(1);
-			_adornment1.CornerRadius = new CornerRadius(1);
-			_adornment0.BorderThickness = new Thickness(1);
-			_adornment1.BorderThickness = new Thickness(1);
+			_edgeAdornment.SnapsToDevicePixels = true;
+			_fillAdornment.SnapsToDevicePixels = true;
+			_edgeAdornment.CornerRadius = new CornerRadius(1);
+			_fillAdornment.CornerRadius = new CornerRadius(1);
+			_edgeAdornment.BorderThickness = new Thickness(1);
+			_fillAdornment.BorderThickness = new Thickness(1);
 
 			_VaSettings_OnSettingsChanged(VaManagedService.Get().Settings, null);
 		}
