@@ -104,11 +104,11 @@ namespace DradaVia.VisualAssist
 
         internal static bool TryCreateViewElement<T>(ITextView textView, object obj, out T view) where T : class
         {
-            view = CreateViewElement2<T>(textView, obj);
+            view = CreateViewElement<T>(textView, obj);
             return view != null;
         }
 
-        internal static T CreateViewElement2<T>(ITextView textView, object obj) where T : class
+        internal static T CreateViewElement<T>(ITextView textView, object obj) where T : class
         {
             ThreadHelper.ThrowIfNotOnUIThread("CreateViewElement");
             try
@@ -147,8 +147,8 @@ namespace DradaVia.VisualAssist
 
         internal static bool IsElementKindAssignable(ElementKind which, Type type)
         {
-            var _type = GetElementType(which);
-            return _type?.IsAssignableFrom(type) == true;
+            var elementType = GetElementType(which);
+            return elementType?.IsAssignableFrom(type) == true;
         }
 
         internal static bool IsAdornmentType(Type type = null)
@@ -200,9 +200,9 @@ namespace DradaVia.VisualAssist
             int CommentLines = 0;
             try
             {
-                string RefersToKeyword = LookupResourceStrings("QuickInfo_MacroExpandsTo").First();
-                var StyleedPrettyPrintStrings = new List<string>(LookupResourceStrings("QuickInfo_DocumentationSearch", "QuickInfo_OnlineSearch"));
-                var NonPrettyPrintStrings = new List<string>(LookupResourceStrings("AdditionalOverloadPlural", "AdditionalOverloadSingular"));
+                string MacroExpandsToLabel = LookupResourceStrings("QuickInfo_MacroExpandsTo").First();
+                var SearchLinkLabels = new List<string>(LookupResourceStrings("QuickInfo_DocumentationSearch", "QuickInfo_OnlineSearch"));
+                var OverloadCountLabels = new List<string>(LookupResourceStrings("AdditionalOverloadPlural", "AdditionalOverloadSingular"));
 
                 bool IsCountedLine(string code)
                 {
@@ -210,11 +210,11 @@ namespace DradaVia.VisualAssist
                     {
                         return false;
                     }
-                    if (code.StartsWith(RefersToKeyword))
+                    if (code.StartsWith(MacroExpandsToLabel))
                     {
                         return false;
                     }
-                    foreach (string lineText in StyleedPrettyPrintStrings)
+                    foreach (string lineText in SearchLinkLabels)
                     {
                         if (code.Equals(lineText) || code.Trim().Equals(lineText))
                         {
@@ -241,8 +241,8 @@ namespace DradaVia.VisualAssist
                     {
                         if (element.UsesClassificationStyle || element.IsNavigableText
                             || element.IsImage || element.IsThematicBreak
-                            || element.HasLabel(RefersToKeyword)
-                            || element.MatchesTextPatterns(NonPrettyPrintStrings))
+                            || element.HasLabel(MacroExpandsToLabel)
+                            || element.MatchesTextPatterns(OverloadCountLabels))
                             continue;
 
                         if (element.IsStringValue || element.IsTextBufferValue)
@@ -275,8 +275,8 @@ namespace DradaVia.VisualAssist
         /// <summary>
         /// Looks up localized strings from the static "Strings" type of the loaded VC assembly.
         /// </summary>
-        static Type StringsViewModel = null;
-        static readonly Dictionary<string, string> StringsRoot = new Dictionary<string, string>();
+        static Type VcStringsType = null;
+        static readonly Dictionary<string, string> VcStrings = new Dictionary<string, string>();
         internal static IEnumerable<string> LookupResourceStrings(params string[] stringNames)
         {
             if (stringNames == null || stringNames.Length == 0)
@@ -284,9 +284,9 @@ namespace DradaVia.VisualAssist
                 yield break;
             }
 
-            lock (StringsRoot)
+            lock (VcStrings)
             {
-                if (StringsViewModel == null)
+                if (VcStringsType == null)
                 {
                     // Try to find the VC strings type.
                     try
@@ -299,7 +299,7 @@ namespace DradaVia.VisualAssist
                                 {
                                     if (type.Name.Equals("Strings"))
                                     {
-                                        StringsViewModel = type;
+                                        VcStringsType = type;
                                         break; // foreach type
                                     }
                                 } // foreach type
@@ -309,18 +309,18 @@ namespace DradaVia.VisualAssist
                     { }
                 } // if not got type
 
-                if (StringsViewModel != null)
+                if (VcStringsType != null)
                     foreach (var name in stringNames) // These strings are stored in the VC assembly.
                     {
                         string text = null;
                         try
                         {
-                            if (!StringsRoot.TryGetValue(name, out text))
+                            if (!VcStrings.TryGetValue(name, out text))
                             {
-                                PropertyInfo pi = StringsViewModel.GetProperty(name, BindingFlags.Public | BindingFlags.Static);
+                                PropertyInfo pi = VcStringsType.GetProperty(name, BindingFlags.Public | BindingFlags.Static);
                                 if (pi != null && pi.CanRead)
                                     text = pi.GetValue(null, null)?.ToString();
-                                StringsRoot[name] = text;
+                                VcStrings[name] = text;
                             }
                         }
                         catch { }
@@ -330,10 +330,10 @@ namespace DradaVia.VisualAssist
             } // lock
         }
 
-        internal static string ToPlainText(object model, bool RemoveMacroExpansionsToText = true, bool RemoveHeaderFileDescriptionText = true)
+        internal static string ToPlainText(object model, bool includeAdornments = true, bool useReflectionText = true)
         {
             var stringBuilder = new StringBuilder();
-            foreach (string content in EnumerateTextLines(model, RemoveMacroExpansionsToText, RemoveHeaderFileDescriptionText))
+            foreach (string content in EnumerateTextLines(model, includeAdornments, useReflectionText))
             {
                 stringBuilder.Append(content);
             }
@@ -356,7 +356,7 @@ namespace DradaVia.VisualAssist
             if (value is ITextBuffer textBuffer)
             {
                 foreach (ITextSnapshotLine snapshotLine in textBuffer.CurrentSnapshot.Lines)
-                    yield return new AdornmentNode(owner, snapshotLine.GetText(), (object)snapshotLine);
+                    yield return new AdornmentNode(owner, snapshotLine.GetText(), snapshotLine);
                 yield break;
             }
 
@@ -422,7 +422,7 @@ namespace DradaVia.VisualAssist
                 yield return new AdornmentNode(owner, () => line, value);
         }
 
-        internal static IEnumerable<string> EnumerateTextLines(object model, bool RemoveMacroExpansionsToText = true, bool RemoveHeaderFileDescriptionText = true)
+        internal static IEnumerable<string> EnumerateTextLines(object model, bool includeAdornments = true, bool useReflectionText = true)
         {
             if (model == null)
                 yield break;
@@ -442,7 +442,7 @@ namespace DradaVia.VisualAssist
             if (model is IEnumerable items)
             {
                 foreach (object item in items)
-                    foreach (string itemText in EnumerateTextLines(item, RemoveMacroExpansionsToText, RemoveHeaderFileDescriptionText))
+                    foreach (string itemText in EnumerateTextLines(item, includeAdornments, useReflectionText))
                         yield return itemText;
                 yield break;
             }
@@ -460,7 +460,7 @@ namespace DradaVia.VisualAssist
             }
 
             Type type = model.GetType();
-            if (RemoveMacroExpansionsToText && IsVisualStudioVersion15OrLater && IsAdornmentType(type))
+            if (includeAdornments && IsVisualStudioVersion15OrLater && IsAdornmentType(type))
             {
                 if (IsThematicBreak(model))
                     yield break;
@@ -491,7 +491,7 @@ namespace DradaVia.VisualAssist
                             else
                                 yield return Environment.NewLine;
                         }
-                        foreach (string elementText in EnumerateTextLines(element, RemoveMacroExpansionsToText, RemoveHeaderFileDescriptionText))
+                        foreach (string elementText in EnumerateTextLines(element, includeAdornments, useReflectionText))
                             yield return elementText;
                     }
                 }
@@ -505,7 +505,7 @@ namespace DradaVia.VisualAssist
                 yield break;
             }
 
-            if (RemoveHeaderFileDescriptionText)
+            if (useReflectionText)
             {
                 PropertyInfo textProperty = type.GetProperty("Text");
                 if (textProperty != null)
@@ -765,13 +765,13 @@ namespace DradaVia.VisualAssist
                     return false;
                 }
                 int i = 0;
-                foreach (T _element in source)
+                foreach (T item in source)
                 {
                     if (++i > 1)
                     {
                         return false;
                     }
-                    element = (_element);
+                    element = item;
                 }
                 return i == 1;
             }
@@ -804,16 +804,15 @@ namespace DradaVia.VisualAssist
                     return RunMatches(classifiedRun);
                 if (TryGetClassifiedText(out ClassifiedTextElement classifiedText))
                 {
-                    return TryFirst(classifiedText.Runs, out ClassifiedTextRun _run)
-                        && RunMatches(_run);
+                    return TryFirst(classifiedText.Runs, out ClassifiedTextRun firstRun)
+                        && RunMatches(firstRun);
                 }
                 if (TryGetContainer(out ContainerElement container) && container.Style == ContainerElementStyle.Wrapped)
                 {
                     // Take the only element.
                     if (TryFirst(container.Elements, out object element))
                     {
-                        AdornmentNode _element = new AdornmentNode(this, element);
-                        return _element.MatchesTextPatterns(patterns);
+                        return new AdornmentNode(this, element).MatchesTextPatterns(patterns);
                     }
                     return false;
                 }
@@ -830,9 +829,9 @@ namespace DradaVia.VisualAssist
                     }
                     if (TryGetClassifiedText(out ClassifiedTextElement classifiedText))
                     {
-                        foreach (var _element in classifiedText.Runs)
+                        foreach (var run in classifiedText.Runs)
                         {
-                            if (_element.Style.HasFlag(ClassifiedTextRunStyle.UseClassificationStyle))
+                            if (run.Style.HasFlag(ClassifiedTextRunStyle.UseClassificationStyle))
                                 return true;
                         }
                     }
@@ -861,8 +860,8 @@ namespace DradaVia.VisualAssist
                     
                     if (TryGetClassifiedText(out ClassifiedTextElement classifiedText))
                     {
-                        return TryFirst(classifiedText.Runs, out ClassifiedTextRun _run) 
-                            && IsNavigableRun(_run);
+                        return TryFirst(classifiedText.Runs, out ClassifiedTextRun firstRun) 
+                            && IsNavigableRun(firstRun);
                     }
                     if (TryGetContainer(out ContainerElement container) && container.Style == ContainerElementStyle.Wrapped)
                     {
@@ -1006,7 +1005,7 @@ namespace DradaVia.VisualAssist
 
             public object CreatePlainTextElement(string text) => CreatePlainText(text);
 
-            public TView CreateViewElement<TView>(ITextView textView, object model) where TView : class => CreateViewElement2<TView>(textView, model);
+            public TView CreateViewElement<TView>(ITextView textView, object model) where TView : class => AdornmentHelpers.CreateViewElement<TView>(textView, model);
 
             public object CreateImageElement(Guid guid, int id) => CreateImage(new ImageId(guid, id));
         }

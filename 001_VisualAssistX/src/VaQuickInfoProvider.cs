@@ -30,7 +30,7 @@ namespace DradaVia.VisualAssist
 		{
 			internal bool createElement(ITextView textView, ITextBuffer buffer, out UIElement element)
 			{
-				element = AdornmentHelpers.CreateViewElement2<UIElement>(textView, buffer);
+				element = AdornmentHelpers.CreateViewElement<UIElement>(textView, buffer);
 				return element != null;
 			}
 		}

@@ -96,7 +96,7 @@ namespace DradaVia.VisualAssist
 				bFromPreviousOverload = true;
 			}
 
-			bool preferMacroExpansion = ((System.Enum)aSession.Options).HasFlag(QuickInfoSessionOptions.TrackMouse);
+			bool preferMacroExpansion = aSession.Options.HasFlag(QuickInfoSessionOptions.TrackMouse);
 			var tok = preferMacroExpansion ? QuickInfoUtils.GetWordAt(trigger.Value) : null;
 			Func<string> lateMacroExpansionCallback = null;
 			string origMessage = null;
@@ -128,8 +128,8 @@ namespace DradaVia.VisualAssist
 						{
 							SpanResult = trigger.Value.Snapshot.CreateTrackingSpan(trigger.Value.Position, 1, SpanTrackingMode.EdgeExclusive);
 
-							if (string.IsNullOrEmpty(QuickInfoUtils.GetWordAtPosition(trigger.Value, out var nStart, out var nEnd)) == false)
-								SpanResult = trigger.Value.Snapshot.CreateTrackingSpan(nStart, nEnd, SpanTrackingMode.EdgeExclusive);
+							if (string.IsNullOrEmpty(QuickInfoUtils.GetWordAtPosition(trigger.Value, out var nStart, out var nLength)) == false)
+								SpanResult = trigger.Value.Snapshot.CreateTrackingSpan(nStart, nLength, SpanTrackingMode.EdgeExclusive);
 						}
 						catch (Exception e)
 						{
@@ -205,25 +205,25 @@ namespace DradaVia.VisualAssist
 			if (!string.IsNullOrWhiteSpace(Message) && _provider != null)
 			{
 				// Create the secondary buffer and add it to our list of content objects.
-				ITextBuffer msgBufferLL = _provider.TextBufferFactoryService.CreateTextBuffer(Message, _quickInfoContentType);
-				msgBufferLL.Properties.AddProperty("VA_Tip", true);
+				ITextBuffer msgBuffer = _provider.TextBufferFactoryService.CreateTextBuffer(Message, _quickInfoContentType);
+				msgBuffer.Properties.AddProperty("VA_Tip", true);
 
 				if (!string.IsNullOrWhiteSpace(origMessage))
 				{
-					msgBufferLL.Properties.AddProperty("VA_Tip_MacroExpansion", true);
+					msgBuffer.Properties.AddProperty("VA_Tip_MacroExpansion", true);
 				}
 				
-				if (QuickInfoUtils.GetAssemblyVersion().Major == 16 && _provider.ContentFactory.createElement(aSession.TextView, msgBufferLL, out UIElement element))
+				if (QuickInfoUtils.GetAssemblyVersion().Major == 16 && _provider.ContentFactory.createElement(aSession.TextView, msgBuffer, out UIElement element))
 				{
 					aQuickInfoContent.Add(element);
 				}else
 				{
-					aQuickInfoContent.Add(msgBufferLL);
+					aQuickInfoContent.Add(msgBuffer);
 				}
 
 				if (lateMacroExpansionCallback != null)
 				{
-					EnhancedMacroResolver.doClangMacroExpansion(lateMacroExpansionCallback, aSession, aQuickInfoContent, msgBufferLL, origMessage);
+					EnhancedMacroResolver.doClangMacroExpansion(lateMacroExpansionCallback, aSession, aQuickInfoContent, msgBuffer, origMessage);
 				}
 			}
 			return SpanResult;
@@ -251,16 +251,16 @@ namespace DradaVia.VisualAssist
 
 		int GetEstimatedQuickInfoSize(IList<object> info)
 		{
-			var _ = 0;
+			var size = 0;
 			try
 			{
 				if ((QuickInfoUtils.IsVersionInRange(16, int.MaxValue) == true))
 				{
 					foreach (var sLine in AdornmentHelpers.EnumerateTextLines(info, true, true))
 					{
-						_ += sLine.Length;
+						size += sLine.Length;
 					}
-					return _;
+					return size;
 				}
 
 				foreach (var obj in info)
@@ -269,7 +269,7 @@ namespace DradaVia.VisualAssist
 					if (objBuf != null)
 					{
 						var sLine = objBuf.CurrentSnapshot.GetText();
-						_ += sLine.Length;
+						size += sLine.Length;
 					}
 				}
 			}
@@ -278,7 +278,7 @@ namespace DradaVia.VisualAssist
 				//ignore
 			}
 
-			return _;
+			return size;
 		}
 
 		private void _OnSessionStateChanged(object aObj, QuickInfoSessionStateChangedEventArgs aArgs)
@@ -323,10 +323,10 @@ namespace DradaVia.VisualAssist
 				var results = await Task.WhenAll(tasks);
 				for (int i = 0; i < results.Length; ++i)
 				{
-					var result1 = results[i];
-					if (result1 != null)
+					var itemResult = results[i];
+					if (itemResult != null)
 					{
-						var item = result1.Item;
+						var item = itemResult.Item;
 						if (item != null)
 						{
 							if (_vcSources[i].GetType().Name.Contains("Error"))
@@ -357,7 +357,6 @@ namespace DradaVia.VisualAssist
 					foreach (var item in content.Skip(skippedContentCount))
 					{
 						#pragma warning disable VSSDK002
-						var itemN = item;
 						if (QuickInfoUtils.IsVersionInRange(16, int.MaxValue) && item is ITextBuffer buffer)
 						{
 							var provider = _provider;
@@ -379,7 +378,7 @@ namespace DradaVia.VisualAssist
 						}
 						else
 						{
-							sources.Add(() => itemN);
+							sources.Add(() => item);
 						}
 						#pragma warning restore VSSDK002
 					}
