@@ -74,16 +74,16 @@ namespace DradaVia.VisualAssist.Classification
 
         internal static string GetSpanText(string text, bool cpp)
         {
-            Span s;
+            Span extent;
 
             return
                 spanFinder.GetTokenExtent(
                     text,
-                    out s,
+                    out extent,
                     cpp,
                     0,
                     50) ?
-                text.Substring(s.Start, s.Length) :
+                text.Substring(extent.Start, extent.Length) :
                 null;
         }
 
@@ -91,7 +91,7 @@ namespace DradaVia.VisualAssist.Classification
 
         #region Classification Types
 
-        private readonly System.Collections.Generic.Dictionary<string, ColorTag> register = new System.Collections.Generic.Dictionary<string, ColorTag>((System.Collections.Generic.IEqualityComparer<string>)System.StringComparer.OrdinalIgnoreCase);
+        private readonly System.Collections.Generic.Dictionary<string, ColorTag> register = new System.Collections.Generic.Dictionary<string, ColorTag>(System.StringComparer.OrdinalIgnoreCase);
 
 		internal ColorTag GetOrCreateTag(string name)
         {

@@ -62,21 +62,21 @@ namespace DradaVia.VisualAssist.Classification
 					if (textDocument.TextBuffer != buffer)
 						return null;
 
-					int ShouldColor = 0;
+					int shouldColor = 0;
 
 					if (DradaVia.VisualAssist.Classification.FileTypeRules.FilterPathName(textDocument.FilePath))
 					{
-						ShouldColor = 1;
+						shouldColor = 1;
 					}
 					else
 					{
-						ShouldColor = SettingsService.ShouldColor(textDocument.FilePath);
+						shouldColor = SettingsService.ShouldColor(textDocument.FilePath);
 					}
 
-                    if (1 == ShouldColor ||
-                        (3 == ShouldColor && buffer != null && DradaVia.VisualAssist.ContentTypeHelper.IsCSharp(buffer.ContentType)))
+                    if (1 == shouldColor ||
+                        (3 == shouldColor && buffer != null && DradaVia.VisualAssist.ContentTypeHelper.IsCSharp(buffer.ContentType)))
 					{
-						int Flags = 0;
+						int flags = 0;
                         if ((textDocument.FilePath.IndexOf(".htm", StringComparison.OrdinalIgnoreCase) > 0) || (textDocument.FilePath.IndexOf(".asp", StringComparison.OrdinalIgnoreCase) > 0))
 						{
 							if (buffer.ContentType.TypeName.Equals("CSS", StringComparison.OrdinalIgnoreCase))
@@ -84,17 +84,17 @@ namespace DradaVia.VisualAssist.Classification
 
 							if (buffer.ContentType.TypeName.Equals("javascript", StringComparison.OrdinalIgnoreCase))
 							{
-								Flags = 30720;
+								flags = 30720;
 							}
 						}
 
 						if (textView != null)
 						{
-							classifier = new ViewColorTagger(textView, buffer, this, Flags);
+							classifier = new ViewColorTagger(textView, buffer, this, flags);
 						}
 						else
 						{
-							classifier = new BufferTagger(buffer, this, Flags);
+							classifier = new BufferTagger(buffer, this, flags);
 						}
 						properties.AddProperty(TaggerType, classifier);
 						classifier.Init();
@@ -104,9 +104,7 @@ namespace DradaVia.VisualAssist.Classification
 
             if (classifier != null)
             {
-                BufferTagger classifierRef = classifier;
-                int count = classifierRef.ReferenceCount();
-                classifierRef.SetRefCount(count + 1);
+                classifier.SetRefCount(classifier.ReferenceCount() + 1);
             }
 
             return classifier as Microsoft.VisualStudio.Text.Tagging.ITagger<T>;
@@ -123,7 +121,7 @@ namespace DradaVia.VisualAssist.Classification
 	{
         #region Data
 
-        private Microsoft.VisualStudio.Text.Editor.ITextView s_TextView;
+        private Microsoft.VisualStudio.Text.Editor.ITextView m_TextView;
 
         private TagCache<CachedTag> classificationBins;
 
@@ -135,9 +133,9 @@ namespace DradaVia.VisualAssist.Classification
             base(buffer, classifierProvider, flags)
         {
             Microsoft.VisualStudio.Shell.ThreadHelper.ThrowIfNotOnUIThread(".ctor");
-            s_TextView = textView;
-            s_TextView.Closed += new EventHandler(OnTextViewClosed);
-            s_TextView.LostAggregateFocus += new EventHandler(OnViewFocusChanged);
+            m_TextView = textView;
+            m_TextView.Closed += new EventHandler(OnTextViewClosed);
+            m_TextView.LostAggregateFocus += new EventHandler(OnViewFocusChanged);
 			classificationBins = new TagCache<CachedTag>(textView);
 		}
 
@@ -154,11 +152,11 @@ namespace DradaVia.VisualAssist.Classification
             classificationBins?.DisposeResources();
             classificationBins = null;
 
-            if (s_TextView != null)
+            if (m_TextView != null)
             {
-                s_TextView.Closed -= new EventHandler(OnTextViewClosed);
-                s_TextView.LostAggregateFocus -= new EventHandler(OnViewFocusChanged);
-                s_TextView = null;
+                m_TextView.Closed -= new EventHandler(OnTextViewClosed);
+                m_TextView.LostAggregateFocus -= new EventHandler(OnViewFocusChanged);
+                m_TextView = null;
             }
         }
 
@@ -169,7 +167,7 @@ namespace DradaVia.VisualAssist.Classification
 		protected override void OnContentTypeChanged(object subject, Microsoft.VisualStudio.Text.ContentTypeChangedEventArgs args)
 		{
             classificationBins?.DisposeResources();
-            classificationBins = new TagCache<CachedTag>(s_TextView);
+            classificationBins = new TagCache<CachedTag>(m_TextView);
 
 			base.OnContentTypeChanged(subject, args);
 		}
@@ -218,13 +216,13 @@ namespace DradaVia.VisualAssist.Classification
 		protected override bool HasView()
         {
             return
-                s_TextView != null &&
+                m_TextView != null &&
                 base.HasView();
         }
 
         protected override Microsoft.VisualStudio.Utilities.PropertyCollection GetProperties()
         {
-            return s_TextView?.Properties;
+            return m_TextView?.Properties;
         }
 
 		#endregion Accessors
@@ -234,9 +232,9 @@ namespace DradaVia.VisualAssist.Classification
 
 		protected override void CreateAggregator()
 		{
-			if (m_ViewTagAggregator == null && m_Buffer != null && s_TextView != null && DradaVia.VisualAssist.ContentTypeHelper.IsCSharp(m_Buffer.ContentType))
+			if (m_ViewTagAggregator == null && m_Buffer != null && m_TextView != null && DradaVia.VisualAssist.ContentTypeHelper.IsCSharp(m_Buffer.ContentType))
 			{
-				m_ViewTagAggregator = m_Provider.ViewTagAggregatorFactory.CreateTagAggregator<Microsoft.VisualStudio.Text.Tagging.IClassificationTag>(s_TextView);
+				m_ViewTagAggregator = m_Provider.ViewTagAggregatorFactory.CreateTagAggregator<Microsoft.VisualStudio.Text.Tagging.IClassificationTag>(m_TextView);
 			}
 		}
 

@@ -24,13 +24,13 @@ namespace DradaVia.VisualAssist.LanlaRia
         private CompletionPresentationViewModel _presentationViewModel;
         private IAsyncCompletionBroker _asyncCompletionBroker;
         private IAsyncCompletionSession _asyncCompletionSession;
-        private static readonly Lazy<IComponentModel> s_componenentModel = new Lazy<IComponentModel>(() =>
+        private static readonly Lazy<IComponentModel> s_componentModel = new Lazy<IComponentModel>(() =>
         {
-            ThreadHelper.ThrowIfNotOnUIThread(nameof(s_componenentModel));
+            ThreadHelper.ThrowIfNotOnUIThread(nameof(s_componentModel));
             return GetService<SComponentModel, IComponentModel>();
         });
         private string _completionText;
-        private bool _softSelection;
+        private bool _hardSelection;
         private int _itemIndex;
         private static TInterface GetService<TService, TInterface>() where TInterface : class
         {
@@ -40,7 +40,7 @@ namespace DradaVia.VisualAssist.LanlaRia
         private static TInterface GetExport<TInterface>() where TInterface : class
         {
             ThreadHelper.ThrowIfNotOnUIThread("GetExport");
-            IComponentModel componentModel = VaCompletionPresenter.s_componenentModel.Value;
+            IComponentModel componentModel = VaCompletionPresenter.s_componentModel.Value;
             if (componentModel == null)
                 return default;
             var obj = componentModel.DefaultExportProvider.GetExport<TInterface>();
@@ -50,13 +50,13 @@ namespace DradaVia.VisualAssist.LanlaRia
         private static IEnumerable<Lazy<TInterface, TMetadata>> GetExports<TInterface, TMetadata>() where TInterface : class
         {
             ThreadHelper.ThrowIfNotOnUIThread("GetExports");
-            return s_componenentModel.Value?.DefaultExportProvider.GetExports<TInterface, TMetadata>();
+            return s_componentModel.Value?.DefaultExportProvider.GetExports<TInterface, TMetadata>();
         }
 
         private static TInterface GetMefService<TInterface>() where TInterface : class
         {
             ThreadHelper.ThrowIfNotOnUIThread("GetMefService");
-            IComponentModel componentModel = VaCompletionPresenter.s_componenentModel.Value;
+            IComponentModel componentModel = VaCompletionPresenter.s_componentModel.Value;
             return componentModel == null ? default(TInterface) : componentModel.GetService<TInterface>();
         }
 
@@ -68,17 +68,17 @@ namespace DradaVia.VisualAssist.LanlaRia
 
         public event EventHandler<CompletionClosedEventArgs> CompletionClosed;
 
-        public VaCompletionPresenter(Microsoft.VisualStudio.Text.Editor.ITextView textView, LanlaRiaProvider.Sink Provider)
+        public VaCompletionPresenter(Microsoft.VisualStudio.Text.Editor.ITextView textView, LanlaRiaProvider.Sink sink)
         {
             ThreadHelper.ThrowIfNotOnUIThread();
 
-            completionSource = Provider;
+            completionSource = sink;
 
             _textView = textView;
 
             _vsImageService = GetService<SVsImageService, IVsImageService2>();
 
-            _textView.Closed += OffViewTargetClosed;
+            _textView.Closed += OnTextViewClosed;
 
             _textView.LostAggregateFocus += OnLostAggregateFocus;
             _completionSet = new VaProxyCompletionSet16(this);
@@ -111,7 +111,7 @@ namespace DradaVia.VisualAssist.LanlaRia
                 } else {
                     _completionText = null;
                     _itemIndex = -1;
-                    _softSelection = false;
+                    _hardSelection = false;
                     
                     if (e.IsClosed) {
                         RaiseCompletionClosed(new CompletionClosedEventArgs(_textView));
@@ -122,7 +122,7 @@ namespace DradaVia.VisualAssist.LanlaRia
                             CompletionItemWithHighlight item = _items[index];
                             _completionText = item.CompletionItem.DisplayText;
                             _itemIndex = index;
-                            _softSelection = e.IsHardSelected;
+                            _hardSelection = e.IsHardSelected;
 
                             Logger.Log($"#VCS OnCompletionInfoExchange {index} VA: {e.Text} IDE: {item.CompletionItem.DisplayText}");
 
@@ -176,7 +176,7 @@ namespace DradaVia.VisualAssist.LanlaRia
             CommitRequested = null;
             CompletionClosed = null;
 
-            _textView.Closed -= OffViewTargetClosed;
+            _textView.Closed -= OnTextViewClosed;
 
             _textView.LostAggregateFocus -= OnLostAggregateFocus;
 
@@ -207,7 +207,7 @@ namespace DradaVia.VisualAssist.LanlaRia
             }
         }
 
-        void OffViewTargetClosed(object sender, EventArgs e)
+        void OnTextViewClosed(object sender, EventArgs e)
         {
             SafeCloseSession();
             Dispose();
@@ -222,7 +222,7 @@ namespace DradaVia.VisualAssist.LanlaRia
 
         internal string GetSelectedDisplayText() => _completionText;
 
-        internal bool GetIsHardSelected() => _softSelection;
+        internal bool GetIsHardSelected() => _hardSelection;
 
         internal int GetSelectedIndex() => _itemIndex;
 
@@ -251,13 +251,13 @@ namespace DradaVia.VisualAssist.LanlaRia
 
         #endregion
 
-        private static bool ValidateSpanAgainstBase(ITrackingSpan A_0, ITrackingSpan A_1, ITextSnapshot A_2)
+        private static bool ValidateSpanAgainstBase(ITrackingSpan span, ITrackingSpan baseSpan, ITextSnapshot snapshot)
         {
-            if (A_0 == null || A_1 == null)
+            if (span == null || baseSpan == null)
                 return false;
-            var snapshotSpan1 = A_0.GetSpan(A_2);
-            var snapshotSpan2 = A_1.GetSpan(A_2);
-            return snapshotSpan1.Start == snapshotSpan2.Start && snapshotSpan1.Length == snapshotSpan2.Length;
+            var snapshotSpan = span.GetSpan(snapshot);
+            var baseSnapshotSpan = baseSpan.GetSpan(snapshot);
+            return snapshotSpan.Start == baseSnapshotSpan.Start && snapshotSpan.Length == baseSnapshotSpan.Length;
         }
 
         #region ICompletionPresenter members
