@@ -58,8 +58,7 @@ namespace DradaVia.VisualAssist.Interop
         {
             get
             {
-                var created = _createdTime;
-                Int64 elapsed = ((Stopwatch.GetTimestamp() - created) * (Int64)TimeSpan.TicksPerSecond)
+                Int64 elapsed = ((Stopwatch.GetTimestamp() - _createdTime) * TimeSpan.TicksPerSecond)
                         / Stopwatch.Frequency;
 
                 var result = new TimeSpan(elapsed);
@@ -76,8 +75,8 @@ namespace DradaVia.VisualAssist.Interop
 
         #region query methods
 
-        public bool IsRequest { [return: MarshalAs(UnmanagedType.U1)] get { return (int)_exchange >= 5; } }
-        public bool IsNotification { [return: MarshalAs(UnmanagedType.U1)] get { return (int)_exchange > 0 && (int)_exchange < 5; } }
+        public bool IsRequest { [return: MarshalAs(UnmanagedType.U1)] get { return _exchange >= CompletionExchange.FirstRequest; } }
+        public bool IsNotification { [return: MarshalAs(UnmanagedType.U1)] get { return _exchange > CompletionExchange.None && _exchange < CompletionExchange.FirstRequest; } }
 
         public bool IsClosed { [return: MarshalAs(UnmanagedType.U1)] get { return (_exchange == CompletionExchange.Closed); } }
 
@@ -131,9 +130,8 @@ namespace DradaVia.VisualAssist.Interop
             {
                 try
                 {
-                    var val = _result;
-                    if (val != null)
-                        value = (TResult)val;
+                    if (_result != null)
+                        value = (TResult)_result;
                     else
                         value = default(TResult);
 
