@@ -18,7 +18,7 @@ namespace VaInstallerNet
         {
             HandShake(0);
 
-            TryGetValue(null, null, out var ret);
+            TryGetValue(null, null, out _);
             SetValue(null, null);
         }
 
@@ -71,13 +71,13 @@ namespace VaInstallerNet
                     return true;
 
                 case "AddLoadItem":
-                    if (MainWindow.Current != null && (args is object[] aargs) && aargs.Length == 1)
+                    if (MainWindow.Current != null && (args is object[] addArgs) && addArgs.Length == 1)
                     {
                         value = MainWindow.CurrentItems.Count;
                         MainWindow.CurrentItems.Add(new ItemModel
                         {
                             ExeForIcon = null,
-                            Name = aargs[0].ToString(),
+                            Name = addArgs[0].ToString(),
                             Note = null,
                             IsChecked = null,
                             Loading = true,
@@ -91,21 +91,21 @@ namespace VaInstallerNet
                     return false;
 
                 case "SetItemState":
-                    if (MainWindow.Current != null && args is object[] s_args && s_args.Length == 2
-                     && s_args[0] is int i_arg && s_args[1] is bool b_arg && MainWindow.CurrentItems.Count > i_arg)
+                    if (MainWindow.Current != null && args is object[] stateArgs && stateArgs.Length == 2
+                     && stateArgs[0] is int stateIndex && stateArgs[1] is bool isChecked && MainWindow.CurrentItems.Count > stateIndex)
                     {
-                        var itemOb = MainWindow.CurrentItems[i_arg];
-                        if (!b_arg && MainWindow.Current.Installing)
+                        var item = MainWindow.CurrentItems[stateIndex];
+                        if (!isChecked && MainWindow.Current.Installing)
                         {
-                            itemOb.ThreeState = true;
-                            itemOb.Loading = false;
-                            itemOb.IsChecked = null;
+                            item.ThreeState = true;
+                            item.Loading = false;
+                            item.IsChecked = null;
                         }
                         else
                         {
-                            itemOb.ThreeState = false;
-                            itemOb.Loading = false;
-                            itemOb.IsChecked = b_arg;
+                            item.ThreeState = false;
+                            item.Loading = false;
+                            item.IsChecked = isChecked;
                         }
                         value = true;
                         return true;
@@ -114,24 +114,24 @@ namespace VaInstallerNet
                     return false;
 
                 case "SetItemText":
-                    if (MainWindow.Current != null && args is object[] st_args && st_args.Length == 2
-                        && st_args[0] is int t_arg && st_args[1] is string s_arg)
+                    if (MainWindow.Current != null && args is object[] textArgs && textArgs.Length == 2
+                        && textArgs[0] is int textIndex && textArgs[1] is string text)
                     {
-                        if (t_arg == -1)
+                        if (textIndex == -1)
                         {
-                            MainWindow.Current.status2.Text = s_arg;
+                            MainWindow.Current.status2.Text = text;
                         }
-                        else if (t_arg == -2)
+                        else if (textIndex == -2)
                         {
-                            MainWindow.Current.status.Text = s_arg;
+                            MainWindow.Current.status.Text = text;
                         }
-                        else if (t_arg == -3)
+                        else if (textIndex == -3)
                         {
-                            MainWindow.Current.action.Text = s_arg;
+                            MainWindow.Current.action.Text = text;
                             MainWindow.Current.actionDots.Visibility = Visibility.Collapsed;
                         }
-                        else if (MainWindow.CurrentItems.Count > t_arg)
-                            MainWindow.CurrentItems[t_arg].Name = s_arg;
+                        else if (MainWindow.CurrentItems.Count > textIndex)
+                            MainWindow.CurrentItems[textIndex].Name = text;
                         value = true;
                         return true;
                     }
@@ -139,12 +139,12 @@ namespace VaInstallerNet
                     return false;
 
                 case "SetItemNote":
-                    if (MainWindow.Current != null && args is object[] itn_args && itn_args.Length == 2)
+                    if (MainWindow.Current != null && args is object[] noteArgs && noteArgs.Length == 2)
                     {
-                        if (itn_args[0] is int itn_arg && itn_args[1] is string itns_arg
-                            && MainWindow.CurrentItems.Count > itn_arg)
+                        if (noteArgs[0] is int noteIndex && noteArgs[1] is string note
+                            && MainWindow.CurrentItems.Count > noteIndex)
                         {
-                            MainWindow.CurrentItems[itn_arg].Note = itns_arg;
+                            MainWindow.CurrentItems[noteIndex].Note = note;
                         }
                         value = true;
                         return true;
@@ -158,7 +158,7 @@ namespace VaInstallerNet
                     {
                         window.action.Text = "Done.";
                         window.actionDots.Visibility = Visibility.Collapsed;
-                        window.status2.Text = $"Installation complete.";
+                        window.status2.Text = "Installation complete.";
                         window.InstallButton.IsDefault = false;
                         window.CancelButton.Content = "Close";
                         window.CancelButton.Style = window.InstallButton.Style;
@@ -174,7 +174,7 @@ namespace VaInstallerNet
                     {
                         window.action.Text = "Done.";
                         window.actionDots.Visibility = Visibility.Collapsed;
-                        window.status2.Text = $"Installation failed.";
+                        window.status2.Text = "Installation failed.";
                         window.InstallButton.IsDefault = false;
                         window.CancelButton.Content = "Close";
                         window.CancelButton.Style = window.InstallButton.Style;
@@ -186,18 +186,18 @@ namespace VaInstallerNet
 
                 case "ShowMarkdownDialog":
                     var dialog = new MessageDialog();
-                    if (args is object[] argsd && argsd.Length == 7)
+                    if (args is object[] dialogArgs && dialogArgs.Length == 7)
                     {
-                        if (string.IsNullOrEmpty(argsd[2]?.ToString()))
+                        if (string.IsNullOrEmpty(dialogArgs[2]?.ToString()))
                             dialog.cancelButton.Visibility = Visibility.Collapsed;
                         else
-                            dialog.cancelButton.Content = argsd[2];
-                        if (string.IsNullOrEmpty(argsd[3]?.ToString()))
+                            dialog.cancelButton.Content = dialogArgs[2];
+                        if (string.IsNullOrEmpty(dialogArgs[3]?.ToString()))
                             dialog.okButton.Visibility = Visibility.Collapsed;
                         else
-                            dialog.okButton.Content = argsd[3];
+                            dialog.okButton.Content = dialogArgs[3];
 
-                        string title = argsd[4].ToString();
+                        string title = dialogArgs[4].ToString();
                         if (title.Length > 3 && title[0] == '[' && title[2] == ']')
                         {
                             switch (title[1])
@@ -227,11 +227,11 @@ namespace VaInstallerNet
 
                         MarkdownText.titlesFontFamily = dialog.message.FontFamily;
                         MarkdownText.Apply(dialog.title, title);
-                        MarkdownText.Apply(dialog.message, argsd[5].ToString());
-                        MarkdownText.Apply(dialog.bottomStatus, argsd[6].ToString());
+                        MarkdownText.Apply(dialog.message, dialogArgs[5].ToString());
+                        MarkdownText.Apply(dialog.bottomStatus, dialogArgs[6].ToString());
 
-                        double w = Convert.ToDouble(argsd[0]);
-                        double h = Convert.ToDouble(argsd[1]);
+                        double w = Convert.ToDouble(dialogArgs[0]);
+                        double h = Convert.ToDouble(dialogArgs[1]);
 
                         if (w == -1 && h == -1)
                         {
@@ -289,7 +289,7 @@ namespace VaInstallerNet
                         _app = new App();
                         _app.InitializeComponent();
                         _app.AutoOpenWindow = false;
-                        _app.Startup += (x, y) => appReady.Set(); ;
+                        _app.Startup += (x, y) => appReady.Set();
                         _app.Run();
                     });
                     appThread.SetApartmentState(ApartmentState.STA);

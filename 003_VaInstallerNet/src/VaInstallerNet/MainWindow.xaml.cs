@@ -66,9 +66,9 @@ namespace VaInstallerNet
                     for (int i = 1; i < args.Length; ++i) IDEs[i - 1] = args[i];
                 }
 
-                foreach (var args in IDEs)
+                foreach (var ide in IDEs)
                 {
-                    String[] split = args.Split(';');
+                    String[] split = ide.Split(';');
                     if (split.Length < 2) continue;
                     items.Add(new ItemModel()
                     {
@@ -138,7 +138,7 @@ namespace VaInstallerNet
                 }).Start();
             }
                 
-            HyperlinkLabel.Text = $"Check ";
+            HyperlinkLabel.Text = "Check ";
             Hyperlink.Content = "what's new";
             actionDots.Visibility = Visibility.Visible;
             action.Text = "Installing";
