@@ -200,7 +200,7 @@ namespace DradaVia.VisualAssist
             int CommentLines = 0;
             try
             {
-                string MacroExpandsToLabel = LookupResourceStrings("QuickInfo_MacroExpandsTo").First();
+                string MacroExpandsToLabel = LookupResourceStrings("QuickInfo_MacroExpandsTo").FirstOrDefault() ?? "Expands to:";
                 var SearchLinkLabels = new List<string>(LookupResourceStrings("QuickInfo_DocumentationSearch", "QuickInfo_OnlineSearch"));
                 var OverloadCountLabels = new List<string>(LookupResourceStrings("AdditionalOverloadPlural", "AdditionalOverloadSingular"));
 
@@ -567,7 +567,7 @@ namespace DradaVia.VisualAssist
                         continue;
                     if (!IsAdornmentType(child.GetType()))
                     {
-                        var childNode = new AdornmentNode(owner, child);
+                        var childNode = new AdornmentNode(current, child);
                         if (childNode.MatchesKind(which))
                             yield return childNode;
                     }

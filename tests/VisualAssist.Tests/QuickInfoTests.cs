@@ -62,8 +62,10 @@ namespace VisualAssist.Tests
         [Fact]
         public void QuickInfoLinesCountEachTextLineOnce()
         {
-            Assert.NotNull(s_vcStrings.Value);
             const string text = "int count\n\nExpands to: 16\n// the count";
+            Assert.Equal(2, AdornmentHelpers.CountQuickInfoLines(text));
+
+            Assert.NotNull(s_vcStrings.Value);
 
             Assert.Equal(2, AdornmentHelpers.CountQuickInfoLines(new List<object> { text }));
             Assert.Equal(2, AdornmentHelpers.CountQuickInfoLines(text));

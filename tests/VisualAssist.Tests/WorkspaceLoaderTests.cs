@@ -70,7 +70,7 @@ namespace VisualAssist.Tests
             var workspace = Folder(new Dictionary<string, string[]>
             {
                 { @"app\app.vcxproj", new[] { @"app\main.cpp", @"app\view.h" } },
-                { @"lib\lib.vcxproj", new[] { @"lib\lib.cpp" } },
+                { @"lib\lib.vcxproj", new[] { @"lib\lib.cpp", @"lib\a;b.cpp" } },
             });
             var loader = new WorkspaceLoader();
 
@@ -79,7 +79,27 @@ namespace VisualAssist.Tests
             var completed = CompletedRequest(41);
             Assert.NotNull(completed);
             Assert.Equal(Root, completed.Item2);
-            Assert.Equal(@";PROJ:C:\ws\app\app.vcxproj;SRC:C:\ws\app\main.cpp;SRC:C:\ws\app\view.h;PROJ:C:\ws\lib\lib.vcxproj;SRC:C:\ws\lib\lib.cpp", completed.Item3);
+            Assert.Equal(@";PROJ:C:\ws\app\app.vcxproj;SRC:C:\ws\app\main.cpp;SRC:C:\ws\app\view.h;PROJ:C:\ws\lib\lib.vcxproj;SRC:C:\ws\lib\lib.cpp;SRC:C:\ws\lib\a:::b.cpp", completed.Item3);
+            loader.Dispose();
+        }
+
+        [Fact]
+        public void AskingForAProjectContextDuringALoadDoesNotHoldBackTheNextLoad()
+        {
+            var workspace = Folder(new Dictionary<string, string[]> { { @"app\app.vcxproj", new string[0] } });
+            var state = IndexWorkspaceState.Updating;
+            Mock.Get(workspace.GetService<IIndexWorkspaceService>()).Setup(i => i.State).Returns(() => state);
+            var loader = new WorkspaceLoader();
+
+            Assert.True(loader.StartWorkspaceLoad(VisualStudio(workspace), 43, Root, false));
+            Task.Run(() => loader.GetProjectContext(43, Root + @"\app\app.vcxproj"));
+            Thread.Sleep(200);
+            var nextLoad = Task.Run(() => loader.StartWorkspaceLoad(VisualStudio(workspace), 44, Root, false));
+            bool nextLoadStarted = nextLoad.Wait(2000);
+            state = IndexWorkspaceState.Ready;
+
+            Assert.True(nextLoadStarted);
+            Assert.NotNull(CompletedRequest(44));
             loader.Dispose();
         }
 

@@ -62,7 +62,7 @@ namespace DradaVia.VisualAssist.SolutionWorkspace
                                     {
                                         foreach (var sourceFilePath in projectSource._sourceFilePaths)
                                         {
-                                            data += ";SRC:" + sourceFilePath;
+                                            data += ";SRC:" + sourceFilePath.Replace(";", ":::");
                                         }
 
                                     }
@@ -123,11 +123,12 @@ namespace DradaVia.VisualAssist.SolutionWorkspace
         // public for interop calls
         public System.Int64 GetProjectContext(int requestId, string projectFilePath)
         {
-            WorkspaceSource workspaceSource;
+            Task<WorkspaceSource> getWorkspaceTask;
             lock (_lock)
             {
-                workspaceSource = _getWorkspaceTask.Result;
+                getWorkspaceTask = _getWorkspaceTask;
             }
+            WorkspaceSource workspaceSource = getWorkspaceTask.Result;
             if (workspaceSource._requestId != requestId)
                 {
                     return 0; // do nothing as we were too late..
