@@ -200,7 +200,7 @@ namespace DradaVia.VisualAssist
             int CommentLines = 0;
             try
             {
-                string MacroExpandsToLabel = LookupResourceStrings("QuickInfo_MacroExpandsTo").FirstOrDefault() ?? "Expands to:";
+                string MacroExpandsToLabel = LookupResourceStrings("QuickInfo_MacroExpandsTo").FirstOrDefault() ?? MacroExpandsToFallbackLabel;
                 var SearchLinkLabels = new List<string>(LookupResourceStrings("QuickInfo_DocumentationSearch", "QuickInfo_OnlineSearch"));
                 var OverloadCountLabels = new List<string>(LookupResourceStrings("AdditionalOverloadPlural", "AdditionalOverloadSingular"));
 
@@ -271,6 +271,9 @@ namespace DradaVia.VisualAssist
             }
             return CommentLines;
         }
+
+        // The macro expansion's label when the VC strings can't be found.
+        internal const string MacroExpandsToFallbackLabel = "Expands to:";
 
         /// <summary>
         /// Looks up localized strings from the static "Strings" type of the loaded VC assembly.

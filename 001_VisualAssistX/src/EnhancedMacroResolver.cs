@@ -55,7 +55,7 @@ namespace DradaVia.VisualAssist
 			if (string.IsNullOrWhiteSpace(expansion) || expansion == origMessage)
 				return;
 
-			string label = AdornmentHelpers.LookupResourceStrings("QuickInfo_MacroExpandsTo").FirstOrDefault() ?? "Expands to:";
+			string label = AdornmentHelpers.LookupResourceStrings("QuickInfo_MacroExpandsTo").FirstOrDefault() ?? AdornmentHelpers.MacroExpandsToFallbackLabel;
 			msgBuffer.Insert(msgBuffer.CurrentSnapshot.Length, Environment.NewLine + label + " " + expansion);
 		}
 
